@@ -431,6 +431,14 @@ public sealed partial class H264RelayTransport : IAsyncDisposable
         }
     }
 
+    private static void WriteDatagram(Stream batch, byte[] datagram)
+    {
+        Span<byte> length = stackalloc byte[2];
+        BinaryPrimitives.WriteUInt16BigEndian(length, checked((ushort)datagram.Length));
+        batch.Write(length);
+        batch.Write(datagram);
+    }
+
     private async Task RelayDecoderPacketsAsync(
         UdpClient socket,
         IPEndPoint destination,
