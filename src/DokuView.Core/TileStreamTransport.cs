@@ -30,11 +30,12 @@ public sealed class TileStreamTransport(string role, string code, string token, 
         {
             try
             {
-                await using var client = _client = new SignalRClient(code, role, token, batch => ReceiveAsync(batch, ct));
+                SignalRClient? client = null;
+                await using var connection = client = new SignalRClient(code, role, token, batch => ReceiveAsync(client!, batch, ct));
                 _greeted = false;
                 _encoder.ForceKeyframe = true;
                 await client.StartAsync(ct);
-                await SendAsync(ChatWire.Hello.Encode(), ct);
+                await SendAsync(_client = client, ChatWire.Hello.Encode(), ct);
                 await (display is null ? StreamScreenAsync(client, ct) : client.Closed);
             }
             catch (Exception error) when (!ct.IsCancellationRequested)
@@ -59,7 +60,7 @@ public sealed class TileStreamTransport(string role, string code, string token, 
         await client.Closed;
     }
 
-    async Task ReceiveAsync(SignalBatch batch, CancellationToken ct)
+    async Task ReceiveAsync(SignalRClient client, SignalBatch batch, CancellationToken ct)
     {
         var refused = false;
         foreach (var packet in batch.Messages.Select(message => crypto.Decrypt(message)))
@@ -70,8 +71,8 @@ public sealed class TileStreamTransport(string role, string code, string token, 
                 if (chat?.Kind == "hello")
                 {
                     _encoder.ForceKeyframe = true;
+                    if (!_greeted) { _greeted = true; await SendAsync(client, ChatWire.Hello.Encode(), ct); }
                     ChatReady?.Invoke();
-                    if (!_greeted) { _greeted = true; await SendAsync(ChatWire.Hello.Encode(), ct); }
                 }
                 else if (chat?.Text is { } text) ChatReceived?.Invoke(text);
             }
@@ -79,19 +80,19 @@ public sealed class TileStreamTransport(string role, string code, string token, 
             else if (!refused)
             {
                 try { if (_canvas.Apply(packet)) await display(_canvas.Bytes, _canvas.Width, _canvas.Height, ct); }
-                catch (InvalidDataException) { refused = true; _canvas.Reset(); await SendAsync(ChatWire.Hello.Encode(), ct); }
+                catch (InvalidDataException) { refused = true; _canvas.Reset(); await SendAsync(client, ChatWire.Hello.Encode(), ct); }
             }
         }
     }
 
     public Task SendChatAsync(string text, CancellationToken ct)
-        => SendAsync((ChatWire.Message(text) ?? throw new ArgumentException("Messaggio di chat non valido.")).Encode(), ct);
+        => SendAsync(_client, (ChatWire.Message(text) ?? throw new ArgumentException("Messaggio di chat non valido.")).Encode(), ct);
 
     public Task SendInputAsync(InputEvent input, CancellationToken ct)
-        => SendAsync(JsonSerializer.SerializeToUtf8Bytes(input, RelayClient.Json), ct);
+        => SendAsync(_client, JsonSerializer.SerializeToUtf8Bytes(input, RelayClient.Json), ct);
 
-    Task SendAsync(byte[] plain, CancellationToken ct)
-        => (_client ?? throw new InvalidOperationException("Lo stream non è ancora connesso.")).SendAsync([crypto.Encrypt(plain)], ct);
+    Task SendAsync(SignalRClient? client, byte[] plain, CancellationToken ct)
+        => (client ?? throw new InvalidOperationException("Lo stream non è ancora connesso.")).SendAsync([crypto.Encrypt(plain)], ct);
 
     public ValueTask DisposeAsync()
     {
