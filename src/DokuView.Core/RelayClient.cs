@@ -59,7 +59,8 @@ public sealed class RelayClient(LicenseService license)
         {
             var error = response.Content.Headers.ContentType?.MediaType == "application/json"
                 ? (await response.Content.ReadFromJsonAsync<Failure>(Json, ct))?.Error : null;
-            throw new InvalidOperationException(error ?? $"Il relay DokuView ha risposto {(int)response.StatusCode}.");
+            error ??= $"Il relay DokuView ha risposto {(int)response.StatusCode}.";
+            throw (int)response.StatusCode >= 500 ? new HttpRequestException(error, null, response.StatusCode) : new InvalidOperationException(error);
         }
         return (await response.Content.ReadFromJsonAsync<T>(Json, ct))!;
     }
