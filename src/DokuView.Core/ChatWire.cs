@@ -14,7 +14,7 @@ internal sealed record ChatWire(int Version, string Kind, string? Text)
     internal static bool HasMagic(ReadOnlySpan<byte> packet) => packet.StartsWith(Magic);
     internal static ChatWire? Decode(ReadOnlySpan<byte> packet)
     {
-        if (!HasMagic(packet) || packet.Length > 2176) return null;
+        if (!HasMagic(packet) || packet.Length > MaxTextBytes * 6 + 128) return null; // the encoder may write each text byte as a six-byte \uXXXX escape
         try
         {
             var item = JsonSerializer.Deserialize<ChatWire>(packet[Magic.Length..], Json);

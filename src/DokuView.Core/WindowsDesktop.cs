@@ -62,6 +62,7 @@ internal static class WindowsDesktop
         }
         finally
         {
+            SelectObject(memory, previous);
             DeleteObject(bitmap);
             DeleteDC(memory);
             ReleaseDC(0, screen);

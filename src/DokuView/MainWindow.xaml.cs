@@ -51,7 +51,7 @@ private async Task StartHostAsync(){
   StartHostButton.Click-=StartHost_Click;StartHostButton.Click+=Stop_Click;
   SetBusy(false,"In attesa dell’ospite");
   _=RunHostAsync(_sessionCancellation.Token);
- }catch(Exception exception){await FailAsync(exception);}}
+ }catch(Exception exception){SetBusy(false);await FailAsync(exception);}}
 
 private async Task MonitorHelperAsync(CancellationToken ct){
  try{

@@ -37,6 +37,8 @@ public class CryptoRulesTests
         var message = ChatWire.Decode(ChatWire.Message("ciao")!.Encode());
         Assert.Equal(("message", "ciao"), (message!.Kind, message.Text));
         Assert.Equal("hello", ChatWire.Decode(ChatWire.Hello.Encode())!.Kind);
+        var accented = string.Concat(Enumerable.Repeat("è😀<", ChatWire.MaxTextBytes / 7));
+        Assert.Equal(accented, ChatWire.Decode(ChatWire.Message(accented)!.Encode())?.Text);
         static byte[] Raw(string json) => [.. "DVCH"u8, .. System.Text.Encoding.UTF8.GetBytes(json)];
         Assert.Null(ChatWire.Decode([.. "XXXX"u8, .. ChatWire.Hello.Encode()[4..]]));
         Assert.Null(ChatWire.Decode(Raw("""{"version":2,"kind":"hello"}""")));
