@@ -33,7 +33,7 @@ private async Task StartHostAsync(){
   var helperPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"DokuViewHostLiteHelper","DokuViewHostLite.exe");
   if(!_helperOnly&&File.Exists(helperPath)){
    var pair=await AttendedHostBridge.StartAsync();
-   _helperHostActive=true;_role="host";_code=pair.Item1;_hostPin=pair.Item2;
+   _helperHostActive=true;_role="host";_code=pair.Code;_hostPin=pair.Pin;
    _sessionCancellation=new();HostCodeText.Text=FormatCode(_code);HostPinText.Text=_hostPin;HostCodePanel.Visibility=Visibility.Visible;
    StartHostButton.Content="Annulla sessione";
    StartHostButton.Click-=StartHost_Click;StartHostButton.Click+=Stop_Click;
@@ -74,7 +74,7 @@ public async Task OpenPortalTicketAsync(string ticket){try{if(!await _license.Va
 private void SessionTabs_SelectionChanged(object sender,SelectionChangedEventArgs e){
  foreach(var removed in e.RemovedItems.OfType<TabItem>().Select(item=>item.Content).OfType<GuestSessionTab>())
   _=removed.ReleasePointerAsync();
- if(!ReferenceEquals(SessionTabs,null)&&ReferenceEquals(e.Source,SessionTabs)&&SessionTabs.SelectedItem is TabItem selected&&selected.Content is GuestSessionTab tab)
+ if(SessionTabs is not null&&ReferenceEquals(e.Source,SessionTabs)&&SessionTabs.SelectedItem is TabItem selected&&selected.Content is GuestSessionTab tab)
   tab.FocusRemote();
 }
 private async Task WaitForApprovalAndStartGuestAsync(CancellationToken cancellationToken){try{while(!cancellationToken.IsCancellationRequested){var status=await _relay.StatusAsync(_code,_role,_token,cancellationToken);if(status.Closed)throw new InvalidOperationException("La sessione è stata chiusa.");if(status.Approved)break;await Task.Delay(500,cancellationToken);}_approved=true;await Dispatcher.InvokeAsync(()=>{FooterStatus.Text="Approvazione ricevuta · avvio stream adattivo…";RemoteStatusText.Text="Sessione approvata · connessione stream…";});_tiles=CreateTileTransport(DisplayFrameAsync);await GuestMediaLoopAsync(cancellationToken);}catch(OperationCanceledException){}catch(Exception exception){await Dispatcher.InvokeAsync(async()=>await FailAsync(exception));}}
@@ -152,7 +152,7 @@ private async void RemoteWindow_KeyDown(object sender,KeyEventArgs e){if(_role!=
 private async void RemoteWindow_KeyUp(object sender,KeyEventArgs e){if(_role!="guest"||!_approved||RemoteView.Visibility!=Visibility.Visible)return;if(e.Key==Key.V&&_suppressPasteKeyUp){_suppressPasteKeyUp=false;e.Handled=true;return;}e.Handled=true;var key=KeyInterop.VirtualKeyFromKey(e.Key==Key.System?e.SystemKey:e.Key);await SendInputAsync(new(){Type="keyup",Key=key});}
 private static string FormatCode(string code)=>code.Length==9?$"{code[..3]} {code[3..6]} {code[6..]}":code;private string LicenseExpiry()=>$"Licenza valida fino al {DateTimeOffset.FromUnixTimeSeconds(_license.State.ExpiresAt):dd/MM/yyyy}";
 private void HideWindow_Click(object sender, RoutedEventArgs e) { Hide(); }
-private async Task<(string, string)> EnsureHostPairingAsync() { return await await Dispatcher.InvokeAsync(async () => { if (_code.Length != 9) await StartHostAsync(); if (_code.Length != 9 || _hostPin.Length != 6) throw new InvalidOperationException("La sessione host non è stata creata."); Show(); Activate(); return (_code, _hostPin); }); }
+private async Task<(string Code, string Pin)> EnsureHostPairingAsync() { return await await Dispatcher.InvokeAsync(async () => { if (_code.Length != 9) await StartHostAsync(); if (_code.Length != 9 || _hostPin.Length != 6) throw new InvalidOperationException("La sessione host non è stata creata."); Show(); Activate(); return (_code, _hostPin); }); }
 private async Task StopHostPairingAsync() { await await Dispatcher.InvokeAsync(async () => await StopSessionAsync()); }
 private async Task<bool> IsPairingActiveAsync() { return await Dispatcher.InvokeAsync(() => _code.Length == 9 && _sessionCancellation is not null); }
 }
